@@ -1,0 +1,5 @@
+namespace ScreenRecorder;
+
+public partial class App : System.Windows.Application
+{
+}
